@@ -55,7 +55,7 @@ public sealed class AdaptadorTef(ITefCliente tef) : IMaquininha
     /// </summary>
     public int ParcelasMax => 12;
 
-    public (bool Ok, string Estado) Conectar()
+    public (bool ok, string msg) Conectar()
     {
         (bool ok, string estado) = _tef.Configurar();
 
@@ -140,7 +140,7 @@ public sealed class AdaptadorTef(ITefCliente tef) : IMaquininha
                         return Resultado.Recusado(campos.Length > 1 ? campos[1] : "Negada", false);
                     }
 
-                    var aprovado = new Resultado(true, campos.ElementAtOrDefault(1), campos.ElementAtOrDefault(2), campos.ElementAtOrDefault(3), "TEF-" + cupom);
+                    var aprovado = new Resultado(true, campos.ElementAtOrDefault(1), campos.ElementAtOrDefault(2), campos.ElementAtOrDefault(3), "TEF-" + cupom, null);
                     bool gravada = false;
 
                     // An exception is treated like a failed save, so the transaction is undone
@@ -174,7 +174,7 @@ public sealed class AdaptadorTef(ITefCliente tef) : IMaquininha
         return Resultado.Recusado("O TEF não terminou a conversa: transação desfeita.", true);
     }
 
-    public (bool Ok, string? Erro) Estornar(string codigoTransacao, Action<string> etapa)
+    public (bool ok, string? erro) Estornar(string codigoTransacao, Action<string> etapa)
     {
         // O cancelamento pelo TEF real depende do provedor escolhido e só vale depois da homologação.
         etapa("Cancelamento pelo TEF (simulado)");

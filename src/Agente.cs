@@ -92,9 +92,9 @@ public sealed class Agente
         {
             Situacao = "estornando"; Anotar($"Estorno pedido ({id[..8]})");
             // The central is told the outcome whether or not the refund succeeded.
-            var r = _m.Estornar(t["codigo_transacao"]?.GetValue<string>(), e => Etapa = e);
-            await _central.Estorno(id, r.ok, r.motivo, ct);
-            Ultima = r.ok ? "Estorno feito (" + Reais(t["valor_centavos"]!.GetValue<long>()) + ")" : "Estorno não feito: " + r.motivo;
+            var est = _m.Estornar(t["codigo_transacao"]?.GetValue<string>(), e => Etapa = e);
+            await _central.Estorno(id, est.ok, est.erro, ct);
+            Ultima = est.ok ? "Estorno feito (" + Reais(t["valor_centavos"]!.GetValue<long>()) + ")" : "Estorno não feito: " + est.erro;
             Anotar(Ultima); Etapa = "Aguardando pagamento";
             return;
         }
@@ -108,10 +108,10 @@ public sealed class Agente
             t["parcelas"]?.GetValue<int>() ?? 1, t["referencia"]?.GetValue<string>() ?? id, t["descricao"]?.GetValue<string>());
         Situacao = "cobrando"; Anotar($"Cobrança {Reais(p.ValorCentavos)} ({tipo}{(p.Parcelas > 1 ? $" {p.Parcelas}x" : "")})");
         Resultado r;
-        // An exception from the terminal becomes a declined result marked reenviavel, so the
+        // An exception from the terminal becomes a declined result marked incerto, so the
         // central still gets an answer.
         try { r = _m.Cobrar(p, e => Etapa = e); }
-        catch (Exception e) { r = Resultado.Recusado("Falha na maquininha: " + e.Message, reenviavel: true); }
+        catch (Exception e) { r = Resultado.Recusado("Falha na maquininha: " + e.Message, incerto: true); }
         // The result is reported before printing, so printer trouble cannot change what the
         // central records.
         await _central.Resultado(id, r, ct);

@@ -48,6 +48,7 @@ public sealed class Config
     }
 
     /// <summary>Token protegido pelo DPAPI da máquina (só esta máquina abre o arquivo).</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
     public string? Token
     {
         get

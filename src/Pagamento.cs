@@ -36,6 +36,8 @@ public sealed class Central
         // An empty body becomes an empty object so callers can index it. A non-JSON body throws
         // from Parse before the status is checked, so that case is not an ErroCentral.
         var json = (string.IsNullOrWhiteSpace(raw) ? null : JsonNode.Parse(raw)) ?? new JsonObject();
+        // A 401 forgets the token, so the agent's next turn registers again.
+        if ((int)res.StatusCode == 401) _token = null;
         if (!res.IsSuccessStatusCode)
             throw new ErroCentral((int)res.StatusCode, json["erro"]?.GetValue<string>() ?? $"Central respondeu {(int)res.StatusCode}");
         return json;
