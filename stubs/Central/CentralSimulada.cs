@@ -1,3 +1,4 @@
+// Stand-in da central GarleVex (stubs/): só para rodar e testar o agente aqui. Não é a central.
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
