@@ -65,7 +65,7 @@ public sealed class CentralSimulada(int porta)
 
     private (int, JsonNode?) Rota(string metodo, string[] r, string? autorizacao, JsonNode? corpo)
     {
-        // Rotas do lado da loja: sem token.
+        // Rotas sem token: o registro do agente e as do lado da loja.
         switch (metodo, r)
         {
             case ("POST", ["registrar"]):
