@@ -112,7 +112,7 @@ public sealed class PlugPagWindows : IMaquininha
     {
         lock (_trava) try
         {
-            SetVersionName(Z("GarleVexPagamento", 25), Z("0.1.0", 10));
+            SetVersionName(Z("GarleVexPagamento", 25), Z(Versao.Atual, 10));
             var cod = InitBTConnection(Z(_porta, 8));
             _estado = cod == 0 ? "conectado" : "erro " + cod;
             var ver = Marshal.PtrToStringAnsi(GetVersionLib()) ?? "?";

@@ -18,7 +18,7 @@ public sealed class Central
         _base = baseUrl.TrimEnd('/');
         _http = handler is null ? new() : new(handler);
         _http.Timeout = TimeSpan.FromSeconds(20);
-        _http.DefaultRequestHeaders.UserAgent.Add(new ProductInfoHeaderValue("RennoRo", "0.1.0"));
+        _http.DefaultRequestHeaders.UserAgent.Add(new ProductInfoHeaderValue("RennoRo", Versao.Atual));
         _token = token;
     }
 
@@ -60,7 +60,7 @@ public sealed class Central
             : (m.EhSimulador ? "Windows · Simulador" : "Windows · Moderninha Bluetooth (PlugPag)");
         var json = await Chamar(HttpMethod.Post, "/registrar", new
         {
-            nome = modo, serial, versao = "0.1.0", simulador = m.EhSimulador,
+            nome = modo, serial, versao = Versao.Atual, simulador = m.EhSimulador,
             sistema = tef ? "windows_tef" : "windows_bt",
             capabilities = new { pagamento = tipos, parcelasMax = m.ParcelasMax },
         }, ct);

@@ -93,7 +93,7 @@ public sealed class Painel
     {
         return new JsonObject
         {
-            ["versao"] = "0.1.0",
+            ["versao"] = Versao.Atual,
             ["situacao"] = _a.Situacao,
             ["codigo"] = _a.Codigo,
             ["loja"] = _a.Loja,

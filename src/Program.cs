@@ -21,7 +21,7 @@ internal class Program
 
         if (args.Contains("--diagnostico"))
         {
-            Console.WriteLine($"GarleVex Pagamento Local {"0.1.0"} · modo {cfg.Modo} · {maq.Nome}");
+            Console.WriteLine($"GarleVex Pagamento Local {Versao.Atual} · modo {cfg.Modo} · {maq.Nome}");
             var (ok, msg) = maq.Conectar();
             Console.WriteLine((ok ? "OK  " : "ERRO ") + msg);
             Console.WriteLine("Configuração: " + Config.Pasta);
@@ -37,7 +37,7 @@ internal class Program
         var central = new Central(cfg.Central, cfg.Token);
         var agente = new Agente(cfg, maq, central);
         var painel = new Painel(agente, cfg);
-        Console.WriteLine($"GarleVex Pagamento Local {"0.1.0"} · {maq.Nome} · painel http://localhost:{cfg.PortaPainel}");
+        Console.WriteLine($"GarleVex Pagamento Local {Versao.Atual} · {maq.Nome} · painel http://localhost:{cfg.PortaPainel}");
         await Task.WhenAll(agente.Rodar(cts.Token), painel.Rodar(cts.Token));
         return 0;
     }
