@@ -107,7 +107,7 @@ public sealed class Painel
             ["impressora"] = _cfg.Impressora,
             ["nome_loja"] = _cfg.NomeLoja,
             ["tem_pin"] = !string.IsNullOrEmpty(_cfg.PinGestorHash),
-            ["historico"] = new JsonArray(_a.Historico.Take(15).Select(x => (JsonNode?)JsonValue.Create(x)).ToArray())
+            ["historico"] = new JsonArray(_a.Historico.Take(15).Select(x => JsonValue.Create(x)).ToArray())
         };
     }
 
