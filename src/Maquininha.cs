@@ -106,14 +106,14 @@ public sealed class PlugPagWindows : IMaquininha
     /// Cuts to max chars, then adds a NUL, so the buffer is up to max + 1 bytes. ASCII encoding
     /// turns non-ASCII chars into '?'.
     /// </summary>
-    private static byte[] Z(string s, int max) => Encoding.ASCII.GetBytes(s.Length > max ? s[..max] : s).Append((byte)0).ToArray();
+    private static byte[] Asciiz(string s, int max) => Encoding.ASCII.GetBytes(s.Length > max ? s[..max] : s).Append((byte)0).ToArray();
 
     public (bool ok, string msg) Conectar()
     {
         lock (_trava) try
         {
-            SetVersionName(Z("GarleVexPagamento", 25), Z(Versao.Atual, 10));
-            var cod = InitBTConnection(Z(_porta, 8));
+            SetVersionName(Asciiz("GarleVexPagamento", 25), Asciiz(Versao.Atual, 10));
+            var cod = InitBTConnection(Asciiz(_porta, 8));
             _estado = cod == 0 ? "conectado" : "erro " + cod;
             var ver = Marshal.PtrToStringAnsi(GetVersionLib()) ?? "?";
             return (cod == 0, cod == 0 ? "Maquininha na " + _porta + " (PlugPag " + ver + ")"
@@ -146,7 +146,7 @@ public sealed class PlugPagWindows : IMaquininha
                 // Instalment type 2 is used only for more than one instalment. The amount goes as
                 // decimal cents, e.g. 1990 -> "1990".
                 var cod = SimplePaymentTransaction(metodo, parcelas > 1 ? 2 : 1, (uint)parcelas,
-                    Z(p.ValorCentavos.ToString(), 13), Z(referencia, 10), res);
+                    Asciiz(p.ValorCentavos.ToString(), 13), Asciiz(referencia, 10), res);
                 if (cod == 0)
                 {
                     etapa("Aprovado");
@@ -164,7 +164,7 @@ public sealed class PlugPagWindows : IMaquininha
                     Thread.Sleep(1500);
                     // The return code is ignored; the status query below decides the outcome
                     // either way.
-                    InitBTConnection(Z(_porta, 8)); // reconecta: o canal BT pode ter caido
+                    InitBTConnection(Asciiz(_porta, 8)); // reconecta: o canal BT pode ter caido
                     // Clear the buffer again so fields left by the failed payment call are not
                     // read as the status answer.
                     for (var i = 0; i < Tamanho; i++) Marshal.WriteByte(res, i, 0);
