@@ -7,7 +7,7 @@ namespace GarleVex.PagamentoLocal;
 public sealed class Agente
 {
     private readonly Config _cfg;
-    private readonly IMaquininha _m;
+    private readonly IMaquininha _maquininha;
     private readonly Central _central;
     // Escreve o comprovante Escpos no dispositivo. Quando null usa Comprovante.Imprimir (spooler).
     private readonly Func<string, string, (bool ok, string msg)> _imprimir;
@@ -20,12 +20,12 @@ public sealed class Agente
     public string? Ultima { get; private set; }
     public string Conexao { get; private set; } = "";
     /// <summary>A maquininha em uso.</summary>
-    public IMaquininha Maquininha => _m;
+    public IMaquininha Maquininha => _maquininha;
     public List<string> Historico { get; } = [];
 
     public Agente(Config cfg, IMaquininha m, Central central, Func<string, string, (bool ok, string msg)>? imprimir = null)
     {
-        _cfg = cfg; _m = m; _central = central;
+        _cfg = cfg; _maquininha = m; _central = central;
         _imprimir = imprimir ?? Comprovante.Imprimir;
     }
 
@@ -45,7 +45,7 @@ public sealed class Agente
     {
         // Connection is tried once before the loop. A failure is only recorded and does not stop
         // polling.
-        Conexao = _m.Conectar().msg;
+        Conexao = _maquininha.Conectar().msg;
         Anotar(Conexao);
         while (!ct.IsCancellationRequested)
         {
@@ -67,7 +67,7 @@ public sealed class Agente
         // Registration ends the turn, and pairing is checked from the next turn on.
         if (!_central.TemToken)
         {
-            var r = await _central.Registrar(_m, Environment.MachineName, ct);
+            var r = await _central.Registrar(_maquininha, Environment.MachineName, ct);
             _cfg.Token = r.token; _cfg.Salvar();
             Codigo = r.codigo; Situacao = "aguardando pareamento";
             Anotar("Registrado. Código para parear: " + r.codigo);
@@ -75,7 +75,7 @@ public sealed class Agente
         }
         var est = await _central.Estado(ct);
         if (!est.vinculado) { Codigo = est.codigo; Situacao = "aguardando pareamento"; Etapa = "Digite o código " + est.codigo + " no sistema (Maquininha → Parear)"; return; }
-        Codigo = null; Loja = est.lojista; Situacao = _m.EhSimulador ? "pronto (SIMULADOR)" : "pronto";
+        Codigo = null; Loja = est.lojista; Situacao = _maquininha.EhSimulador ? "pronto (SIMULADOR)" : "pronto";
         // Only pairing or offline messages are replaced, so a message left by the terminal stays
         // until the next task.
         if (string.IsNullOrEmpty(Etapa) || Etapa.StartsWith("Digite") || Etapa.StartsWith("Sem conexão")) Etapa = "Aguardando pagamento";
@@ -92,7 +92,7 @@ public sealed class Agente
         {
             Situacao = "estornando"; Anotar($"Estorno pedido ({id[..8]})");
             // The central is told the outcome whether or not the refund succeeded.
-            var est = _m.Estornar(t["codigo_transacao"]?.GetValue<string>(), e => Etapa = e);
+            var est = _maquininha.Estornar(t["codigo_transacao"]?.GetValue<string>(), e => Etapa = e);
             await _central.Estorno(id, est.ok, est.erro, ct);
             Ultima = est.ok ? "Estorno feito (" + Reais(t["valor_centavos"]!.GetValue<long>()) + ")" : "Estorno não feito: " + est.erro;
             Anotar(Ultima); Etapa = "Aguardando pagamento";
@@ -110,7 +110,7 @@ public sealed class Agente
         Resultado r;
         // An exception from the terminal becomes a declined result marked incerto, so the
         // central still gets an answer.
-        try { r = _m.Cobrar(p, e => Etapa = e); }
+        try { r = _maquininha.Cobrar(p, e => Etapa = e); }
         catch (Exception e) { r = Resultado.Recusado("Falha na maquininha: " + e.Message, incerto: true); }
         // The result is reported before printing, so printer trouble cannot change what the
         // central records.
@@ -121,7 +121,7 @@ public sealed class Agente
         // A receipt is printed only for approved charges and only when a printer is configured.
         if (r.Aprovado && !string.IsNullOrWhiteSpace(_cfg.Impressora))
         {
-            var imp = _imprimir(_cfg.Impressora, Comprovante.Texto(p, r, _cfg.NomeLoja, _m.EhSimulador));
+            var imp = _imprimir(_cfg.Impressora, Comprovante.Texto(p, r, _cfg.NomeLoja, _maquininha.EhSimulador));
             Anotar(imp.msg);
         }
         Etapa = "Aguardando pagamento";

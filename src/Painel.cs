@@ -45,15 +45,15 @@ public sealed class Painel
         </script></body></html>
         """;
 
-    private readonly Agente _a;
+    private readonly Agente _agente;
     private readonly Config _cfg;
-    private readonly HttpListener _h = new();
+    private readonly HttpListener _servidor = new();
 
     public Painel(Agente a, Config cfg)
     {
-        _a = a;
+        _agente = a;
         _cfg = cfg;
-        _h.Prefixes.Add($"http://localhost:{cfg.PortaPainel}/");
+        _servidor.Prefixes.Add($"http://localhost:{cfg.PortaPainel}/");
     }
 
     /// <summary>
@@ -65,19 +65,19 @@ public sealed class Painel
 
     public async Task Rodar(CancellationToken ct)
     {
-        _h.Start();
+        _servidor.Start();
         // Stopping the listener makes a pending GetContextAsync throw, which is how the loop below
         // ends on cancellation.
         ct.Register(() =>
         {
-            try { _h.Stop(); }
+            try { _servidor.Stop(); }
             catch { }
         });
 
         while (!ct.IsCancellationRequested)
         {
             HttpListenerContext c;
-            try { c = await _h.GetContextAsync(); }
+            try { c = await _servidor.GetContextAsync(); }
             catch { break; }
             // Each request runs on its own task without being awaited. Atender catches its own
             // exceptions, so none are left unobserved.
@@ -94,20 +94,20 @@ public sealed class Painel
         return new JsonObject
         {
             ["versao"] = Versao.Atual,
-            ["situacao"] = _a.Situacao,
-            ["codigo"] = _a.Codigo,
-            ["loja"] = _a.Loja,
-            ["etapa"] = _a.Etapa,
-            ["conexao"] = _a.Conexao,
-            ["maquininha"] = _a.Maquininha.Nome,
-            ["simulador"] = _a.Maquininha.EhSimulador,
-            ["ultima"] = _a.Ultima,
+            ["situacao"] = _agente.Situacao,
+            ["codigo"] = _agente.Codigo,
+            ["loja"] = _agente.Loja,
+            ["etapa"] = _agente.Etapa,
+            ["conexao"] = _agente.Conexao,
+            ["maquininha"] = _agente.Maquininha.Nome,
+            ["simulador"] = _agente.Maquininha.EhSimulador,
+            ["ultima"] = _agente.Ultima,
             ["modo"] = _cfg.Modo,
             ["porta_com"] = _cfg.PortaCom,
             ["impressora"] = _cfg.Impressora,
             ["nome_loja"] = _cfg.NomeLoja,
             ["tem_pin"] = !string.IsNullOrEmpty(_cfg.PinGestorHash),
-            ["historico"] = new JsonArray(_a.Historico.Take(15).Select(x => JsonValue.Create(x)).ToArray())
+            ["historico"] = new JsonArray(_agente.Historico.Take(15).Select(x => JsonValue.Create(x)).ToArray())
         };
     }
 
@@ -156,7 +156,7 @@ public sealed class Painel
             switch (req.Url!.AbsolutePath)
             {
                 case "/testar":
-                    retorno = _a.Maquininha.Conectar().msg;
+                    retorno = _agente.Maquininha.Conectar().msg;
                     break;
                 case "/imprimir-teste":
                     var pTeste = new Pedido("teste-000000", 100, TipoPagamento.Debito, 1, "teste", "teste");
@@ -200,7 +200,7 @@ public sealed class Painel
                         return;
                     }
 
-                    retorno = await _a.PedirEstornoUltimo(ct);
+                    retorno = await _agente.PedirEstornoUltimo(ct);
                     break;
                 default:
                     await Enviar(res, 404, "application/json", "{\"ok\":false}");

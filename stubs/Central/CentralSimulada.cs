@@ -21,21 +21,21 @@ public sealed class CentralSimulada(int porta)
 
     private readonly List<Terminal> _terminais = [];
     private readonly Dictionary<string, JsonObject> _cobrancas = [];
-    private readonly HttpListener _h = new();
+    private readonly HttpListener _servidor = new();
 
     public async Task Rodar(CancellationToken ct)
     {
-        _h.Prefixes.Add($"http://localhost:{porta}/");
-        _h.Start();
+        _servidor.Prefixes.Add($"http://localhost:{porta}/");
+        _servidor.Start();
         ct.Register(() =>
         {
-            try { _h.Close(); }
+            try { _servidor.Close(); }
             catch { }
         });
         while (!ct.IsCancellationRequested)
         {
             HttpListenerContext c;
-            try { c = await _h.GetContextAsync(); }
+            try { c = await _servidor.GetContextAsync(); }
             catch { break; }
             _ = Task.Run(() => Atender(c));
         }
