@@ -9,7 +9,7 @@ public sealed class Agente
     private readonly Config _cfg;
     private readonly IMaquininha _maquininha;
     private readonly Central _central;
-    // Escreve o comprovante Escpos no dispositivo. Quando null usa Comprovante.Imprimir (spooler).
+    // Escreve o comprovante ESC/POS no dispositivo. Quando null usa Comprovante.Imprimir (spooler).
     private readonly Func<string, string, (bool ok, string msg)> _imprimir;
 
     public TimeSpan Intervalo { get; init; } = TimeSpan.FromSeconds(2);

@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 
 namespace GarleVex.PagamentoLocal;
 
-/// <summary>Via do cliente na impressora térmica do Caixa (texto Escpos, 42 colunas).</summary>
+/// <summary>Via do cliente na impressora térmica do Caixa (texto ESC/POS, 42 colunas).</summary>
 public static class Comprovante
 {
     /// <summary>
@@ -45,10 +45,10 @@ public static class Comprovante
     /// </summary>
     static string Centro(string s, int w) => s.Length >= w ? s[..w] : new string(' ', (w - s.Length) / 2) + s;
 
-    /// <summary>Bytes Escpos: reset, texto ASCII, avanço e corte parcial.</summary>
+    /// <summary>Bytes ESC/POS: reset, texto ASCII, avanço e corte parcial.</summary>
     public static byte[] EscPos(string texto)
     {
-        // Texto é ASCII puro (sem acentos): só \n → \r\n e comandos Escpos em volta.
+        // Texto é ASCII puro (sem acentos): só \n → \r\n e comandos ESC/POS em volta.
         // 1B 40 = reset · 0A 0A 0A = avanço · 1D 56 42 00 = corte parcial.
         var corpo = Encoding.ASCII.GetBytes(SemAcento(texto).Replace("\n", "\r\n"));
         // Encoding.ASCII has already turned any character SemAcento could not map into '?'.
